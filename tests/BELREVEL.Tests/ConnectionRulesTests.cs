@@ -36,6 +36,8 @@ public sealed class ConnectionRulesTests
     {
         var routes = AccountPageViewModel.CreateInitialRoutes();
         var japan = routes.Single(route => route.Id == "jp");
+        var changed = new List<string>();
+        japan.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
         AccountPageViewModel.SynchronizeRoutes(routes, new[]
         {
@@ -47,6 +49,7 @@ public sealed class ConnectionRulesTests
 
         Assert.Equal(new[] { "us", "jp", "eu", "sg" }, routes.Select(route => route.Id));
         Assert.Equal("日本东京", japan.DisplayName);
+        Assert.Contains("DisplayName", changed);
         Assert.True(japan.Available);
         Assert.Equal(1.5, japan.Multiplier);
         Assert.False(routes.Single(route => route.Id == "us").Available);

@@ -185,7 +185,7 @@ namespace BELREVEL.Services
         private double? _multiplier;
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
         [DataMember(Name = "id")] public string Id { get { return _id; } set { Set(ref _id, value, "Id"); } }
-        [DataMember(Name = "name")] public string Name { get { return _name; } set { Set(ref _name, value, "Name"); } }
+        [DataMember(Name = "name")] public string Name { get { return _name; } set { Set(ref _name, value, "Name"); var handler = PropertyChanged; if (handler != null) handler(this, new System.ComponentModel.PropertyChangedEventArgs("DisplayName")); } }
         [DataMember(Name = "available")] public bool Available { get { return _available; } set { Set(ref _available, value, "Available"); } }
         [DataMember(Name = "region")] public string Region { get { return _region; } set { Set(ref _region, value, "Region"); } }
         [DataMember(Name = "multiplier")] public double? Multiplier { get { return _multiplier; } set { Set(ref _multiplier, value, "Multiplier"); } }
