@@ -102,7 +102,7 @@ namespace BELREVEL.Services
         }
         private static T Send<T>(string method, string path, object body, string token)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BaseUrl + path);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("BELREVEL_API_URL") ?? BaseUrl) + path);
             request.Method = method;
             request.Timeout = 12000;
             request.ReadWriteTimeout = 12000;
