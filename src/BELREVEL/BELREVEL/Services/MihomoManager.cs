@@ -306,6 +306,11 @@ namespace BELREVEL.Services
                     }
                 }
             }
+            else
+            {
+                // A run that never sampled has no usage of its own; do not report the last run's.
+                lock (_usageSync) _proxyUsage = new UsageTotals();
+            }
         }
 
         private void SampleProxyUsage(object state)
