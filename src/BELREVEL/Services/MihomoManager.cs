@@ -556,7 +556,7 @@ namespace BELREVEL.Services
             }
             else
             {
-                normalized = new System.Text.RegularExpressions.Regex(
+                normalized = new Regex(
                     "(?m)^mode: rule\\n").Replace(
                         normalized, "mode: rule\nfind-process-mode: always\n", 1);
             }

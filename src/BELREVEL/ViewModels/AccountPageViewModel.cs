@@ -173,7 +173,7 @@ public sealed class AccountPageViewModel : PageViewModel
         var expiresAt = DateTimeOffset.FromUnixTimeSeconds(me.ExpiresAt)
             .ToLocalTime()
             .ToString("yyyy-MM-dd HH:mm");
-        string region;
+        string routeStatus;
         try
         {
             var routes = await _api.RoutesAsync();
@@ -181,15 +181,15 @@ public sealed class AccountPageViewModel : PageViewModel
             {
                 SynchronizeRoutes(RouteOptions, routes.Routes);
             }
-            region = " 已同步线路：" + string.Join(" / ", RouteOptions.Select(route => route.DisplayName));
+            routeStatus = " 已同步线路：" + string.Join(" / ", RouteOptions.Select(route => route.DisplayName));
         }
         catch (Exception)
         {
-            region = " 线路状态暂未同步，请稍后刷新。";
+            routeStatus = " 线路状态暂未同步，请稍后刷新。";
         }
         Status = prefix + " " + (me.Active
             ? LicenseName + "有效"
-            : LicenseName + "已到期") + "，到期时间：" + expiresAt + "。" + region;
+            : LicenseName + "已到期") + "，到期时间：" + expiresAt + "。" + routeStatus;
     }
 
     private void UpdateRemaining()

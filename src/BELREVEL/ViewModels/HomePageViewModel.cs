@@ -37,7 +37,7 @@ public sealed class HomePageViewModel : PageViewModel
         _heartbeat = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         _heartbeat.Tick += async (_, _) => await HeartbeatAsync();
 
-        // 与设计一致：首页线路按钮关联账号页的所有可用线路，并默认选择日本专线（jp）
+        // 首页线路按钮关联账号页的所有可用线路，并默认选择日本专线（jp）
         if (_api.HasToken && Application.Current is not null)
         {
             _ = Application.Current.Dispatcher.BeginInvoke(
@@ -127,13 +127,13 @@ public sealed class HomePageViewModel : PageViewModel
                         return;
                     }
                 }
-                SetStatus("授权中", System.Windows.Media.Brushes.DodgerBlue);
+                SetStatus("授权中", Brushes.DodgerBlue);
                 ActionLabel = "授权中…";
                 stage = "授权请求";
                 var session = await _api.BeginSessionAsync(SelectedRegion);
                 _sessionId = session.SessionId;
                 CurrentNode = string.IsNullOrWhiteSpace(session.Node) ? RegionLabel(session.Region) : session.Node;
-                SetStatus("连接中", System.Windows.Media.Brushes.DodgerBlue);
+                SetStatus("连接中", Brushes.DodgerBlue);
                 ActionLabel = "连接中…";
 
                 stage = "配置获取";
@@ -153,7 +153,7 @@ public sealed class HomePageViewModel : PageViewModel
                 }
                 if (retryAttempted)
                 {
-                    SetStatus("连接中", System.Windows.Media.Brushes.DodgerBlue);
+                    SetStatus("连接中", Brushes.DodgerBlue);
                     ActionLabel = "正在重试…";
                     NoticeMessage = "网络通道正在重新初始化，请稍候…";
                     NoticeVisibility = Visibility.Visible;
@@ -173,12 +173,11 @@ public sealed class HomePageViewModel : PageViewModel
             }
             if (error is not null)
             {
-                var node = CurrentNode;
-                _logger.Warning($"连接请求阶段“{stage}”失败（{node}）：{error.GetType().Name}");
+                _logger.Warning($"连接请求阶段“{stage}”失败（{CurrentNode}）：{error.GetType().Name}");
                 string? cleanupError = null;
                 try { cleanupError = await StopAsync(); }
                 catch (Exception cleanup) { cleanupError = cleanup.GetType().Name; _logger.Warning("连接清理失败：" + cleanupError); }
-                SetStatus("连接失败", System.Windows.Media.Brushes.IndianRed);
+                SetStatus("连接失败", Brushes.IndianRed);
                 NoticeMessage = stage == "线路同步" ? "线路状态暂时无法同步，请检查网络后重试。" :
                     stage == "授权请求" ? "授权未能完成，请检查卡密状态或网络后重试。" :
                     stage == "配置获取" ? "线路配置获取失败，请检查网络后重试。" :
@@ -274,7 +273,7 @@ public sealed class HomePageViewModel : PageViewModel
         if (fatalError is not null)
         {
             var cleanupError = await StopAsync();
-            SetStatus("连接失败", System.Windows.Media.Brushes.IndianRed);
+            SetStatus("连接失败", Brushes.IndianRed);
             NoticeMessage = "连接状态无法确认，BELREVEL 已停止本次连接并尝试关闭专用网络通道。";
             if (cleanupError is not null) NoticeMessage += " 网络路由清理未能确认；若网络仍异常请重启电脑。";
             NoticeVisibility = Visibility.Visible;
@@ -309,13 +308,13 @@ public sealed class HomePageViewModel : PageViewModel
         }
         if (cleanupError is not null)
         {
-            SetStatus("连接失败", System.Windows.Media.Brushes.IndianRed);
+            SetStatus("连接失败", Brushes.IndianRed);
             NoticeMessage = "BELREVEL 已停止，但未能确认 TUN 路由已关闭。请重试停止连接；若网络仍异常，请重启电脑恢复路由。";
             NoticeVisibility = Visibility.Visible;
         }
         else if (ConnectionStatus != "连接失败")
         {
-            SetStatus("未连接", System.Windows.Media.Brushes.SlateGray);
+            SetStatus("未连接", Brushes.SlateGray);
             NoticeMessage = "连接已停止。";
             NoticeVisibility = Visibility.Visible;
         }
